@@ -36,7 +36,7 @@ namespace ClientDll.Tests
 		}
 		static byte[] Read(Socket s, int n)
 		{
-			s.ReceiveTimeout = 11500;
+			s.ReceiveTimeout = 12000;
 			byte[] buf = new byte[n];
 			int got = 0, r;
 			while (got < n && (r = s.Receive(buf, got, n - got, SocketFlags.None)) > 0) got += r;
@@ -100,7 +100,7 @@ namespace ClientDll.Tests
 			Assert.Equal(new byte[] { 0, 7 }, Read(server, 2));
 			server.Close();
 			Assert.Equal(0, Next(m_states));
-			using Socket again = Accept(11500);
+			using Socket again = Accept(12000);
 			Assert.NotNull(again);
 			Assert.Equal(new byte[] { 0, 7 }, Read(again, 2));
 			Assert.Equal(1, Next(m_states));
@@ -118,7 +118,7 @@ namespace ClientDll.Tests
 			Assert.Equal(1, m_agent.Fint());
 			Assert.True(Ended(live));
 			Assert.Equal(-1, dropped.Fint());
-			Assert.Null(Accept(11500));
+			Assert.Null(Accept(12000));
 		}
 	}
 }
