@@ -84,6 +84,7 @@ namespace ClientDll
 		public void OnRecievedData(IAsyncResult ar)
 		{
 			Socket sock=(Socket)ar.AsyncState;
+			bool bReset=false;
 			try
 			{
 				int nEnd = sock.EndReceive(ar);
@@ -102,11 +103,16 @@ namespace ClientDll
 					Console.WriteLine("Client {0}, disconnected", sock.RemoteEndPoint);
 				}
 			}
+			catch (SocketException e)
+			{
+				bReset=e.SocketErrorCode==SocketError.ConnectionReset;
+			}
 			catch
 			{
 			}
-			// The close and the state 0 report happen only while m_sock still reports connected.
-			if (m_sock!=null&&m_sock.Connected)
+			// The close and the state 0 report happen only while m_sock still reports connected, or
+			// when the peer reset the link, which already marks it not connected.
+			if (m_sock!=null&&(m_sock.Connected||bReset))
 			{
 				m_sock.Close();
 				m_pConCb(0);

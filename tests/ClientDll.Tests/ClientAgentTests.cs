@@ -91,6 +91,12 @@ namespace ClientDll.Tests
 			Assert.Equal((5, "señal"), Next(m_msgs));
 			server.Close();
 			Assert.Equal(0, Next(m_states));
+			var other = new ClientAgent();
+			using Socket reset = Connect(other);
+			reset.LingerState = new LingerOption(true, 0); // the close resets the link
+			reset.Close();
+			Assert.Equal(0, Next(m_states));
+			other.Fint();
 		}
 
 		[Fact]
