@@ -57,7 +57,7 @@ namespace ClientDll
 			}
 			catch
 			{
-				
+				sock.Close();
 			}
 			m_pConCb(0);
 		}
@@ -176,7 +176,7 @@ namespace ClientDll
 					m_ServerIP=ServerIP;
 					m_nServerPort=nServerPort;
 					m_Flag=nFlag;
-					if (m_sock!=null&&m_sock.Connected)
+					if (m_sock!=null)
 					{
 						m_sock.Close();
 						Thread.Sleep(50);
@@ -213,6 +213,7 @@ namespace ClientDll
 					}
 					else
 					{
+						m_sock?.Close();
 						m_sock = null; 
 					}
 				}
