@@ -15,6 +15,10 @@ namespace ClientDll
 		}
 		public long SendCmd(int nType, string sMsg)
 		{
+			if (m_pConnectionAgent==null)
+			{
+				return -1;
+			}
 			return m_pConnectionAgent.SendContent(nType, sMsg);
 		}
 		/// <summary>

@@ -122,6 +122,7 @@ namespace ClientDll.Tests
 			gone.Close();
 			Assert.Equal(0, Next(m_states));
 			Assert.Equal(1, m_agent.Fint());
+			Assert.Equal(-1, m_agent.SendCmd(1, "x"));
 			Assert.True(Ended(live));
 			Assert.Equal(-1, dropped.Fint());
 			Assert.Null(Accept(12000));
