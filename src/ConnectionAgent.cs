@@ -131,7 +131,7 @@ namespace ClientDll
 						// StatusChecker uses.
 						if (sMessage!=null)
 						{
-							byte[] byMsg=Encoding.UTF8.GetBytes(sMessage.ToCharArray());
+							byte[] byMsg=Encoding.UTF8.GetBytes(sMessage);
 							ContentBuff=new byte[byMsg.Length+2];
 							System.Array.Copy(byMsg, 0, ContentBuff, 2, byMsg.Length);
 							// The cast keeps only the low 8 bits, so type 300 is sent as 44.
@@ -141,7 +141,7 @@ namespace ClientDll
 						else
 						{
 							ContentBuff=new byte[2];
-							ContentBuff[0]=(byte)0;
+							ContentBuff[0]=0;
 							ContentBuff[1]=(byte)m_Flag;
 						}
 
