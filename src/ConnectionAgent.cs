@@ -65,10 +65,9 @@ namespace ClientDll
 		{
 			try
 			{
-			    AsyncCallback recieveData=new AsyncCallback(OnRecievedData);
 				// The one buffer is shared by every receive and is cleared before each one.
 				System.Array.Clear(m_byBuff, 0, m_byBuff.Length);
-				sock.BeginReceive(m_byBuff, 0,  m_byBuff.Length, SocketFlags.None,recieveData,sock);
+				sock.BeginReceive(m_byBuff, 0,  m_byBuff.Length, SocketFlags.None,OnRecievedData,sock);
 			}
 			catch
 			{
@@ -184,8 +183,7 @@ namespace ClientDll
 					m_sock=new Socket(AddressFamily.InterNetwork, SocketType.Stream,ProtocolType.Tcp);
 					IPEndPoint ipAdr=new IPEndPoint(IPAddress.Parse(ServerIP), nServerPort);
 					m_sock.Blocking=false;//异步非阻塞连接
-					AsyncCallback OnConnectCB=new AsyncCallback(OnConnect);
-					m_sock.BeginConnect(ipAdr, OnConnectCB, m_sock);
+					m_sock.BeginConnect(ipAdr, OnConnect, m_sock);
 					// 1 only means the connect was started; the outcome arrives through
 					// ConnectCallback.
 					return 1;
